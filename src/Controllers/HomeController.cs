@@ -76,9 +76,9 @@ namespace bralenia.Controllers
         public ActionResult AfterLogin(int role)
         {
             if (role == 1)
-                return RedirectToAction("Index", "User", new { id = "Admin" });
+                return RedirectToAction("Index", "User", new { area = "Admin" });
             else if (role == 2)
-                return RedirectToAction("Home", "TicketsAdmin", new { id = "Admin" });
+                return RedirectToAction("Home", "TicketsAdmin", new { area = "Admin" });
             else
                 return RedirectToAction("Dashboard", "Tickets", new { id = "" });
         }
