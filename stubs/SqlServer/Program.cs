@@ -193,6 +193,7 @@ class Database
         sql = Regex.Replace(sql, @"\bisnull\s*\(", "ifnull(", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bscope_identity\(\)", "last_insert_rowid()", RegexOptions.IgnoreCase);
         sql = Regex.Replace(sql, @"\bserverproperty\s*\(\s*'EngineEdition'\s*\)", "3", RegexOptions.IgnoreCase);
+        sql = RewriteCall(sql, "charindex", a => $"instr({a[1]}, {a[0]})");
         sql = RewriteCall(sql, "datediff", a => $"cast(julianday(date({a[2]})) - julianday(date({a[1]})) as int)");
         return RewriteCall(sql, "convert", a =>
             a.Length < 3 ? $"cast({a[1]} as {a[0]})"
