@@ -39,11 +39,17 @@ public class PermissionTests
 
         admin.PostText("Admin/User/TeamViewsavepermission", new FormUrlEncodedContent(new Dictionary<string, string> { ["userid"] = viewer, ["access_to"] = Rows((seen, "1", "0")) }));
         Assert.Contains(seen, Users(admin.Get($"Admin/User/GetTeamViewUser?user_id={viewer}")));
-        Assert.Contains(seen + "|^|a1", App.LogIn(viewer, password).GetText("Tickets/Dashboard"));
+        var viewerApp = App.LogIn(viewer, password);
+        Assert.Contains(seen + "|^|a1", viewerApp.GetText("Tickets/Dashboard"));
+        var id = App.Ids(admin.Get("Admin/TicketsAdmin/AllUserTickets")[0]).Max() + 1;
+        admin.SaveTicket("Admin/TicketsAdmin", "Seen ticket", seen, 1);
+        Assert.Contains(id, App.Ids(viewerApp.Get($"TicketSuperUser/AllTickets_myview?user_id={seen}&tickettype=a1")[0]));
+        Assert.Contains(id, App.Ids(viewerApp.Get("TicketSuperUser/AllTicketsgroup_myview?group_id=3&tickettype=a1")[0]));
 
         admin.PostText("Admin/User/TeamViewsavepermission", new FormUrlEncodedContent(new Dictionary<string, string> { ["userid"] = viewer, ["access_to"] = Rows((seen, "0", "0")) }));
         Assert.Equal(0, admin.Get($"Admin/User/GetTeamViewPermissionUser?groupid=3&userid={viewer}").EnumerateArray().First(u => u.GetProperty("user_id").GetString() == seen).GetProperty("Per").GetInt32());
-        Assert.DoesNotContain(seen + "|^|a1", App.LogIn(viewer, password).GetText("Tickets/Dashboard"));
+        Assert.DoesNotContain(seen + "|^|a1", viewerApp.GetText("Tickets/Dashboard"));
+        Assert.DoesNotContain(id, App.Ids(viewerApp.Get("TicketSuperUser/AllTicketsgroup_myview?group_id=3&tickettype=a1")[0]));
     }
 
     [Fact]
