@@ -41,8 +41,7 @@ public class PermissionTests
         Assert.Contains(seen, Users(admin.Get($"Admin/User/GetTeamViewUser?user_id={viewer}")));
         var viewerApp = App.LogIn(viewer, password);
         Assert.Contains(seen + "|^|a1", viewerApp.GetText("Tickets/Dashboard"));
-        var id = App.Ids(admin.Get("Admin/TicketsAdmin/AllUserTickets")[0]).Max() + 1;
-        admin.SaveTicket("Admin/TicketsAdmin", "Seen ticket", seen, 1);
+        var id = int.Parse(admin.SaveTicket("Admin/TicketsAdmin", "Seen ticket", seen, 1).GetProperty("ticketnoreply").GetString());
         Assert.Contains(id, App.Ids(viewerApp.Get($"TicketSuperUser/AllTickets_myview?user_id={seen}&tickettype=a1")[0]));
         Assert.Contains(id, App.Ids(viewerApp.Get("TicketSuperUser/AllTicketsgroup_myview?group_id=3&tickettype=a1")[0]));
 
