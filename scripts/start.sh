@@ -7,7 +7,6 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 run="$root/.run"
 "$root/scripts/stop.sh" >/dev/null 2>&1 || true
 rm -rf "$run" && mkdir -p "$run/nginx"
-export MONO_IOMAP=all
 
 (cd "$root/src" && npm ci --silent --no-audit --no-fund)
 dotnet build "$root/src/bralenia.csproj" -nologo -v q

@@ -21,7 +21,7 @@ while (true)
     new Thread(() => new Session(client, database).Run()) { IsBackground = true }.Start();
 }
 
-enum Kind { Int4, Int8, Bit, Float, DateTime, NVarChar }
+enum Kind { Int4, Int8, Bit, DateTime, NVarChar }
 
 class ResultSet
 {
@@ -170,15 +170,13 @@ class Database
         var d = declared.ToLowerInvariant();
         if (declared is "INTEGER" or "REAL" or "TEXT" or "BLOB")
         {
-            if (values.Count == 0 || values.Any(v => v is string or byte[])) return Kind.NVarChar;
-            if (values.Any(v => v is double)) return Kind.Float;
+            if (values.Count == 0 || values.Any(v => v is not long)) return Kind.NVarChar;
             return values.All(v => (long)v is >= int.MinValue and <= int.MaxValue) ? Kind.Int4 : Kind.Int8;
         }
         if (d.Contains("bit")) return Kind.Bit;
         if (d.Contains("bigint")) return Kind.Int8;
         if (d.Contains("int")) return Kind.Int4;
         if (d.Contains("date")) return Kind.DateTime;
-        if (d.Contains("float") || d.Contains("real") || d.Contains("decimal") || d.Contains("numeric")) return Kind.Float;
         return Kind.NVarChar;
     }
 
@@ -484,7 +482,6 @@ class Session
                 case Kind.Int4: w.Write(new byte[] { 0x26, 4 }); break;
                 case Kind.Int8: w.Write(new byte[] { 0x26, 8 }); break;
                 case Kind.Bit: w.Write(new byte[] { 0x68, 1 }); break;
-                case Kind.Float: w.Write(new byte[] { 0x6D, 8 }); break;
                 case Kind.DateTime: w.Write(new byte[] { 0x6F, 8 }); break;
                 default: w.Write((byte)0xE7); w.Write((ushort)0xFFFF); w.Write(Collation); break;
             }
@@ -511,7 +508,6 @@ class Session
             case Kind.Int4: w.Write((byte)4); w.Write(Convert.ToInt32(v, CultureInfo.InvariantCulture)); break;
             case Kind.Int8: w.Write((byte)8); w.Write(Convert.ToInt64(v, CultureInfo.InvariantCulture)); break;
             case Kind.Bit: w.Write((byte)1); w.Write((byte)(v is string s ? (s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : 0) : Convert.ToInt64(v) != 0 ? 1 : 0)); break;
-            case Kind.Float: w.Write((byte)8); w.Write(Convert.ToDouble(v, CultureInfo.InvariantCulture)); break;
             case Kind.DateTime:
                 var date = DateTime.Parse(Convert.ToString(v, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                 w.Write((byte)8);
@@ -535,17 +531,13 @@ class Session
         {
             case 0x30: case 0x32: return (type, 1, false);
             case 0x34: return (type, 2, false);
-            case 0x38: case 0x3B: case 0x3A: return (type, 4, false);
-            case 0x3D: case 0x3E: case 0x7F: return (type, 8, false);
-            case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6F: pos++; return (type, -1, false);
-            case 0xE7: case 0xEF: case 0xA7: case 0xAF:
+            case 0x38: case 0x3A: return (type, 4, false);
+            case 0x3D: case 0x7F: return (type, 8, false);
+            case 0x24: case 0x26: case 0x68: case 0x6F: pos++; return (type, -1, false);
+            case 0xE7: case 0xEF:
                 var length = BitConverter.ToUInt16(p, pos);
                 pos += 2 + 5;
                 return (type, -2, length == 0xFFFF);
-            case 0xA5: case 0xAD:
-                var binary = BitConverter.ToUInt16(p, pos);
-                pos += 2;
-                return (type, -2, binary == 0xFFFF);
             default: throw new NotSupportedException("TDS type 0x" + type.ToString("X2"));
         }
     }
@@ -578,13 +570,8 @@ class Session
         switch (t.Type)
         {
             case 0xE7: case 0xEF: return Encoding.Unicode.GetString(data);
-            case 0xA7: case 0xAF: return Encoding.Latin1.GetString(data);
-            case 0xA5: case 0xAD: return data;
             case 0x24: return new Guid(data).ToString();
             case 0x32: case 0x68: return (long)data[0];
-            case 0x3B: return (double)BitConverter.ToSingle(data);
-            case 0x3E: return BitConverter.ToDouble(data);
-            case 0x6D: return data.Length == 4 ? BitConverter.ToSingle(data) : BitConverter.ToDouble(data);
             case 0x3A: case 0x3D: case 0x6F:
                 var date = data.Length == 4
                     ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(data)).AddMinutes(BitConverter.ToUInt16(data, 2))
