@@ -83,3 +83,37 @@ function previousComments(messages) {
         return { user_id: m.user_id, created: m.created, comment: m.comment, user_name: m.user_name, is_internalreply: String(m.is_internalreply) };
     })));
 }
+
+// The new ticket page: ticketdata (GET or POST) fills the form; SaveTicket's answer r gives the next page, next(r).
+function newTicketPage(urls, method, next) {
+    var $form = $('#ticket');
+    $.ajax({ url: urls.data, type: method, dataType: 'json' }).done(function (d) {
+        ticketForm($form, d, function (status) {
+            uploadFiles($form, urls.upload, function (files) {
+                $.post(urls.save, $form.serialize() + '&' + $.param({ ticket_id: 0, laststatus: status, attached_files: files }), function (r) {
+                    location.href = next(r);
+                });
+            });
+        });
+    });
+}
+
+// A ticket's page: its conversation, and the reply form to UpdateTicket, whose answer r gives the next page, next(r, ticket).
+function ticketPage(urls, detail, method, next) {
+    var $form = $('#ticket');
+    $.getJSON(urls.detail, detail, function (data) {
+        var messages = showTicket($('#detail'), data, true), t = data[0][0];
+        $.ajax({ url: urls.data, type: method, dataType: 'json' }).done(function (d) {
+            ticketForm($form, d, function (status) {
+                uploadFiles($form, urls.upload, function (files) {
+                    $.post(urls.update, $form.serialize() + '&' + $.param({ ticket_id: t.ticket_id, subject: t.subject, laststatus: status, attached_files: files, arrPrevcomments: previousComments(messages) }), function (r) {
+                        location.href = next(r, t);
+                    });
+                });
+            });
+            $form.find('[name=assignee]').val(t.assignee);
+            $form.find('[name=priority]').val(t.priority);
+            $form.find('[name=ccs]').val(t.ccs);
+        });
+    });
+}
