@@ -104,6 +104,8 @@ function ticketPage(urls, detail, method, next) {
     $.getJSON(urls.detail, detail, function (data) {
         var messages = showTicket($('#detail'), data, true), t = data[0][0];
         $.ajax({ url: urls.data, type: method, dataType: 'json' }).done(function (d) {
+            // The ticket's assignee stays choosable when the replier may not assign to them, so a reply keeps it.
+            if (t.assignee && !d[0].some(function (a) { return a.user_id == t.assignee; })) d[0].unshift({ user_id: t.assignee, user_name: t.assignee_name });
             ticketForm($form, d, function (status) {
                 uploadFiles($form, urls.upload, function (files) {
                     $.post(urls.update, $form.serialize() + '&' + $.param({ ticket_id: t.ticket_id, subject: t.subject, laststatus: status, attached_files: files, arrPrevcomments: previousComments(messages) }), function (r) {
