@@ -29,5 +29,6 @@ public class ClientPortalTests
         var ticket = portal.Ticket("Ticketsmloyal", ids[1]);
         Assert.Equal("Brand one ticket", ticket[0][0].GetProperty("subject").GetString());
         Assert.Equal("Please help with Brand one ticket", ticket[1][0].GetProperty("comment").GetString());
+        Assert.Empty(portal.Ticket("Ticketsmloyal", ids[0])[0].EnumerateArray());
     }
 }

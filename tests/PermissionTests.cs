@@ -44,11 +44,13 @@ public class PermissionTests
         var id = int.Parse(admin.SaveTicket("Admin/TicketsAdmin", "Seen ticket", seen, 1).GetProperty("ticketnoreply").GetString());
         Assert.Contains(id, App.Ids(viewerApp.Get($"TicketSuperUser/AllTickets_myview?user_id={seen}&tickettype=a1")[0]));
         Assert.Contains(id, App.Ids(viewerApp.Get("TicketSuperUser/AllTicketsgroup_myview?group_id=3&tickettype=a1")[0]));
+        Assert.Equal(id, viewerApp.Ticket("Tickets", id)[0][0].GetProperty("ticket_id").GetInt32());
 
         admin.PostText("Admin/User/TeamViewsavepermission", new FormUrlEncodedContent(new Dictionary<string, string> { ["userid"] = viewer, ["access_to"] = Rows((seen, "0", "0")) }));
         Assert.Equal(0, admin.Get($"Admin/User/GetTeamViewPermissionUser?groupid=3&userid={viewer}").EnumerateArray().First(u => u.GetProperty("user_id").GetString() == seen).GetProperty("Per").GetInt32());
         Assert.DoesNotContain(seen + "|^|a1", viewerApp.GetText("Tickets/Dashboard"));
         Assert.DoesNotContain(id, App.Ids(viewerApp.Get("TicketSuperUser/AllTicketsgroup_myview?group_id=3&tickettype=a1")[0]));
+        Assert.Empty(viewerApp.Ticket("Tickets", id)[0].EnumerateArray());
     }
 
     [Fact]

@@ -49,9 +49,11 @@ public class SuperUserTests
         var noFiles = "[{\"filename\":\"0\",\"fileuniqueid\":\"0\"}]";
         var noComments = "[{\"user_id\":\"0\",\"created\":\"0\",\"comment\":\"0\",\"user_name\":\"0\",\"is_internalreply\":\"0\"}]";
 
+        var cc = App.Unique("cc");
         var updated = admin.Post("Admin/TicketsAdmin/UpdateTicket", ("ticket_id", id), ("assignee", App.Admin), ("comment", "working"), ("laststatus", "2"),
-            ("subject", "Raised for"), ("attached_files", noFiles), ("arrPrevcomments", noComments), ("ccs", ""));
+            ("subject", "Raised for"), ("attached_files", noFiles), ("arrPrevcomments", noComments), ("ccs", cc));
         Assert.Equal("In Progress", updated[0][0].GetProperty("last_status").GetString());
+        Assert.Contains($"Ticket #{id} - In Progress", App.Mail(cc, "Update Ticket : Raised for"));
         Assert.Equal("In Progress", admin.Ticket("Admin/TicketsAdmin", int.Parse(id))[0][0].GetProperty("status_name").GetString());
 
         var answer = admin.Post("TicketSuperUser/UpdateTicket", ("ticket_id", id), ("assignee", App.Admin), ("comment", "done"), ("laststatus", "5"),

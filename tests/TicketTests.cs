@@ -78,8 +78,10 @@ public class TicketTests
         user.SaveTicket("Tickets", "First", App.Admin, 1);
         user.SaveTicket("Tickets", "Second", App.Admin, 1);
         var newestFirst = App.Ids(user.Get("Tickets/AllTickets")[3]);
-        Assert.Equal("Settings updated successfully", user.Post("Tickets/UserSettings_Save", ("user_id", email), ("pagination", "25"), ("sorting", "asc")).GetString());
+        // The settings saved are the poster's own, whatever user_id the form carries.
+        Assert.Equal("Settings updated successfully", user.Post("Tickets/UserSettings_Save", ("user_id", App.Admin), ("pagination", "25"), ("sorting", "asc")).GetString());
         Assert.Equal(newestFirst.Reverse(), App.Ids(user.Get("Tickets/AllTickets")[3]));
         Assert.Equal(25, user.Get("Tickets/AllTickets")[6][0].GetProperty("pagination").GetInt32());
+        Assert.Equal("desc", App.LogIn(App.Admin, App.AdminPassword).Get("Tickets/AllTickets")[6][0].GetProperty("Sorting").GetString());
     }
 }

@@ -64,8 +64,7 @@ namespace bralenia.Controllers
                 }
                 catch (Exception ex)
                 {
-                    ex.Message.ToString();
-                    return Json("");
+                    return Json(new { Status = false, msg = ex.Message });
                 }
             }
 
@@ -173,6 +172,10 @@ namespace bralenia.Controllers
         public JsonResult ResetPassword(ResetPasswordModel model)
         {
             var message = "";
+            if (string.IsNullOrWhiteSpace(model.ResetCode))
+            {
+                return Json(message, JsonRequestBehavior.AllowGet);
+            }
             using (DefaultContext _db = new DefaultContext())
             {
                 var user = _db.Database.SqlQuery<UserResetCode>(@" select u.user_id, u.ResetPasswordCode from mst_user u where u.ResetPasswordCode=@ResetCode",
@@ -233,22 +236,23 @@ namespace bralenia.Controllers
         public ActionResult VerifyAccount(string id)
         {
             bool Status = false;
+            Guid code;
             using (DefaultContext _db = new DefaultContext())
             {
-                var user = _db.Database.SqlQuery<UserDetail>(@" select u.user_id, u.password,u.role_id from mst_user u where u.ActivationCode=@ActivationCode",
-                    new SqlParameter("@ActivationCode", new Guid(id))).FirstOrDefault();
+                var user = !Guid.TryParse(id, out code) ? null : _db.Database.SqlQuery<UserDetail>(@" select u.user_id, u.password,u.role_id from mst_user u where u.ActivationCode=@ActivationCode",
+                    new SqlParameter("@ActivationCode", code)).FirstOrDefault();
                 if (user != null)
                 {
 
                     if (user.role_id == 4)
                     {
                         _db.Database.ExecuteSqlCommand("update mst_user set IsEmailVerified=1,IsActive=1,ActivationCode=null where ActivationCode=@ActivationCode ",
-                        new SqlParameter("@ActivationCode", new Guid(id)));
+                        new SqlParameter("@ActivationCode", code));
                     }
                     else
                     {
                         _db.Database.ExecuteSqlCommand("update mst_user set IsEmailVerified=1,ActivationCode=null where ActivationCode=@ActivationCode ",
-                        new SqlParameter("@ActivationCode", new Guid(id)));
+                        new SqlParameter("@ActivationCode", code));
                     }
 
                     Status = true;

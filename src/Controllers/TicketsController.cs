@@ -199,7 +199,11 @@ namespace bralenia.Controllers
             List<IEnumerable> results;
             cmd.CommandText = "[dbo].[_sp_select_ticket_by_ticketid]";
             cmd.CommandType = System.Data.CommandType.StoredProcedure;
-            cmd.Parameters.AddWithValue("@ticket_id", ticketid);
+            using (DefaultContext dc = new DefaultContext())
+            {
+                // A ticket the user may not view is answered as no ticket.
+                cmd.Parameters.AddWithValue("@ticket_id", dc.CanViewTicket(ticketid, Session["UserID"].ToString()) ? ticketid : 0);
+            }
             results = new DefaultContext()
                 .MultipleResults(cmd)
                 .With<TicketMain>()
@@ -614,7 +618,7 @@ namespace bralenia.Controllers
             string returnvalue = "";
             using (DefaultContext dc = new DefaultContext())
             {
-                UserDetail usr = dc.Database.SqlQuery<UserDetail>(@" select u.user_id,u.password from mst_user u where u.user_id=@user_id", new SqlParameter("@user_id", model.user_id)).FirstOrDefault();
+                UserDetail usr = dc.Database.SqlQuery<UserDetail>(@" select u.user_id,u.password from mst_user u where u.user_id=@user_id", new SqlParameter("@user_id", Session["UserID"].ToString())).FirstOrDefault();
                 if (usr != null)
                 {
                     dc.Database.ExecuteSqlCommand(" update mst_user set pagination=@pagination, Sorting=@sorting where user_id=@user_id ", new SqlParameter("@pagination", model.pagination), new SqlParameter("@sorting", model.sorting), new SqlParameter("@user_id", usr.user_id));

@@ -39,7 +39,11 @@ namespace bralenia.Controllers
             var cmd = new SqlCommand();
             cmd.CommandText = "[dbo].[_sp_select_ticket_by_ticketid]";
             cmd.CommandType = CommandType.StoredProcedure;
-            cmd.Parameters.AddWithValue("@ticket_id", ticketid);
+            using (var db = new DefaultContext())
+            {
+                // A ticket the user may not view is answered as no ticket.
+                cmd.Parameters.AddWithValue("@ticket_id", db.CanViewTicket(ticketid, Session["UserID"].ToString()) ? ticketid : 0);
+            }
 
             var results = MultipleResultSets.MultipleResults(new DefaultContext(), cmd)
                 .With<TicketMain>()

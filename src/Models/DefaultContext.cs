@@ -12,6 +12,16 @@ namespace bralenia.Models
         public DefaultContext() : base("name=DefaultConnection")
         {
         }
+
+        // Whether the user raised or holds the ticket, may view its requester's or assignee's tickets, or has its brand's client access.
+        public bool CanViewTicket(int ticket_id, string user_id)
+        {
+            return Database.SqlQuery<int>(@" select ticket_id from vw_ticket_list where ticket_id=@ticket_id and (@user_id in (requester, assignee)"
+                + " or requester in (select access_to from tbl_TicketView_permissions where user_id=@user_id and status_flag='1')"
+                + " or assignee in (select access_to from tbl_TicketView_permissions where user_id=@user_id and status_flag='1')"
+                + " or brand_id in (select brand_id from tbl_TicketAccess_Permissions_Client where access_to=@user_id and status_flag='1'))",
+                new SqlParameter("@ticket_id", ticket_id), new SqlParameter("@user_id", user_id)).Any();
+        }
     }
 
     public static class MultipleResultSets
@@ -42,6 +52,7 @@ namespace bralenia.Models
             public List<IEnumerable> Execute()
             {
                 var results = new List<IEnumerable>();
+                using (_db)
                 using (var connection = _db.Database.Connection)
                 {
                     connection.Open();

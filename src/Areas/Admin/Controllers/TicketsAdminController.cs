@@ -430,7 +430,7 @@ namespace bralenia.Areas.Admin.Controllers
                 {
                     toemails = Session["UserID"].ToString() + "," + assignee;
                 }
-                clsHelper.fnSendMail_Success(toemails, "", comment, "Update Ticket : " + subject, filelist);
+                clsHelper.fnSendMail_Success(toemails, ccs, TemplateContent, "Update Ticket : " + subject, filelist);
             }
           
 

@@ -114,8 +114,12 @@ namespace bralenia.Areas.Admin.Controllers
                         }
                         else
                         {
-                            reason = "Error in server. Please try again";
+                            return Json(new ErrorResultObject<string>("Error in server. Please try again"));
                         }
+                    }
+                    else
+                    {
+                        return Json(new ErrorResultObject<string>("User does not exist"));
                     }
                 }
             }
@@ -200,9 +204,12 @@ namespace bralenia.Areas.Admin.Controllers
                 cmd.Parameters.AddWithValue("@isgrouphead", isgrouphead);
                 cmd.Parameters.AddWithValue("@ActivationCode", activationCode.ToString());
                 cmd.Parameters.AddWithValue("@brand_id", brand_id);
-                con.Open();
-                cmd.ExecuteNonQuery();
-                con.Close();
+                using (con)
+                {
+                    con.Open();
+                    cmd.ExecuteNonQuery();
+                    con.Close();
+                }
 
                 SendVerificationLinkEmail(userid, username, password, activationCode.ToString(), "VerifyAccount");
             }
@@ -232,9 +239,12 @@ namespace bralenia.Areas.Admin.Controllers
                 cmd.Parameters.AddWithValue("@mobileno", mobileno);
                 cmd.Parameters.AddWithValue("@isgrouphead", isgrouphead);
                 cmd.Parameters.AddWithValue("@brand_id", brand_id);
-                con.Open();
-                cmd.ExecuteNonQuery();
-                con.Close();
+                using (con)
+                {
+                    con.Open();
+                    cmd.ExecuteNonQuery();
+                    con.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -357,9 +367,12 @@ namespace bralenia.Areas.Admin.Controllers
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.Parameters.AddWithValue("@user_id", userid);
                 cmd.Parameters.AddWithValue("@userlist", dt);
-                con.Open();
-                int i = cmd.ExecuteNonQuery();
-                con.Close();
+                using (con)
+                {
+                    con.Open();
+                    int i = cmd.ExecuteNonQuery();
+                    con.Close();
+                }
             }
 
             catch (Exception ex)
@@ -385,9 +398,12 @@ namespace bralenia.Areas.Admin.Controllers
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.Parameters.AddWithValue("@user_id", userid);
                 cmd.Parameters.AddWithValue("@userlist", dt);
-                con.Open();
-                int i = cmd.ExecuteNonQuery();
-                con.Close();
+                using (con)
+                {
+                    con.Open();
+                    int i = cmd.ExecuteNonQuery();
+                    con.Close();
+                }
             }
 
             catch (Exception ex)
@@ -453,9 +469,12 @@ namespace bralenia.Areas.Admin.Controllers
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.Parameters.AddWithValue("@brand_id", brand_id);
                 cmd.Parameters.AddWithValue("@userlist", dt);
-                con.Open();
-                int i = cmd.ExecuteNonQuery();
-                con.Close();
+                using (con)
+                {
+                    con.Open();
+                    int i = cmd.ExecuteNonQuery();
+                    con.Close();
+                }
             }
 
             catch (Exception ex)
