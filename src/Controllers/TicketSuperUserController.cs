@@ -51,39 +51,39 @@ namespace bralenia.Controllers
                     "where  u.status_flag=1 and group_id not in(1) group by u.row_id, u.user_name, u.group_id, u.user_id order by u.user_name asc ", "").ToList();
             }
 
-            foreach (group_list governorate in atv.grouplist)
+            foreach (group_list group in atv.grouplist)
             {
                 model.Add(new TreeViewNode
                 {
-                    id = governorate.group_id.ToString(),
+                    id = group.group_id.ToString(),
                     status = "",
                     parent = "#",
-                    text = governorate.group_name + " (" + governorate.count.ToString() + ")",
-                    leveltext = governorate.group_name
+                    text = group.group_name + " (" + group.count.ToString() + ")",
+                    leveltext = group.group_name
                 });
             }
-            foreach (user_list_tree users in atv.userlist)
+            foreach (user_list_tree user in atv.userlist)
             {
                 model.Add(new TreeViewNode
                 {
-                    id = users.user_id,
+                    id = user.user_id,
                     status = "",
-                    parent = users.group_id.ToString(),
-                    text = users.user_name + " (" + users.count.ToString() + ")",
-                    leveltext = users.user_name
+                    parent = user.group_id.ToString(),
+                    text = user.user_name + " (" + user.count.ToString() + ")",
+                    leveltext = user.user_name
                 });
                 using (var db = new DefaultContext())
                 {
                     List<TicketSummaryAdmin> status = db.Database.SqlQuery<TicketSummaryAdmin>(" select ms.status_id, ms.status_name as [type], count(mt.last_status) as [Count] FROM mst_status ms " +
                         " left join mst_ticket mt on ms.status_id=mt.last_status and mt.assigned_to=@assigned_to " +
-                        " GROUP BY ms.status_name, ms.status_id", new SqlParameter("@assigned_to", users.user_id)).ToList();
+                        " GROUP BY ms.status_name, ms.status_id", new SqlParameter("@assigned_to", user.user_id)).ToList();
                     foreach (TicketSummaryAdmin ts in status)
                     {
                         model.Add(new TreeViewNode
                         {
-                            id = Convert.ToString(users.user_id) + '|' + '$' + '|' + Convert.ToString(ts.status_id),
+                            id = Convert.ToString(user.user_id) + '|' + '$' + '|' + Convert.ToString(ts.status_id),
                             status = Convert.ToString(ts.status_id),
-                            parent = users.user_id.ToString(),
+                            parent = user.user_id.ToString(),
                             text = ts.type + " (" + ts.count.ToString() + ")",
                             leveltext = ts.type
                         });
@@ -275,15 +275,15 @@ namespace bralenia.Controllers
                 htmlString = reader.ReadToEnd();
             }
 
-            string htmlString1 = "";
+            string htmlrowtemplate = "";
             using (StreamReader reader = new StreamReader(Server.MapPath("~/Template/updateticketrows.html")))
             {
-                htmlString1 = reader.ReadToEnd();
+                htmlrowtemplate = reader.ReadToEnd();
             }
 
             StringBuilder htmlstr = new StringBuilder();
             string htmlrow = "";
-            htmlrow = htmlString1;
+            htmlrow = htmlrowtemplate;
             htmlrow = htmlrow.Replace("[user_id]", Session["UserID"].ToString());
             htmlrow = htmlrow.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
             htmlrow = htmlrow.Replace("[comment]", comment);
@@ -360,19 +360,19 @@ namespace bralenia.Controllers
             cmd.Parameters.AddWithValue("@priority", priority);
             List<System.Collections.IEnumerable> results = new DefaultContext()
             .MultipleResults(cmd).With<TicketUpdateData>().Execute();
-            Boolean isVisible = false;
+            Boolean isinternal = false;
             if (replytype == "1") //For generating the requestor mail
             {
-                isVisible = true;
+                isinternal = true;
             }
 
-            if (isVisible == false)
+            if (isinternal == false)
             {
                 foreach (DataRow dr in dtarrPrevcomments.Rows)
                 {
                     if (dr["is_internalreply"].ToString() == "1")
                     {
-                        isVisible = true;
+                        isinternal = true;
                     }
                 }
             }
@@ -384,18 +384,18 @@ namespace bralenia.Controllers
                 htmlString_internal = htmlString;
             }
 
-            string htmlString1 = "";
+            string htmlrowtemplate = "";
             using (StreamReader reader = new StreamReader(Server.MapPath("~/Template/updateticketrows.html")))
             {
-                htmlString1 = reader.ReadToEnd();
+                htmlrowtemplate = reader.ReadToEnd();
             }
 
             StringBuilder htmlstr = new StringBuilder();
             StringBuilder htmlstr_internal = new StringBuilder();
             string htmlrow = "";
-            if (isVisible == false)
+            if (isinternal == false)
             {
-                htmlrow = htmlString1;
+                htmlrow = htmlrowtemplate;
                 htmlrow = htmlrow.Replace("[user_id]", Session["UserID"].ToString());
                 htmlrow = htmlrow.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
                 htmlrow = htmlrow.Replace("[comment]", comment);
@@ -404,7 +404,7 @@ namespace bralenia.Controllers
 
                 foreach (DataRow dr in dtarrPrevcomments.Rows)
                 {
-                    htmlrow = htmlString1;
+                    htmlrow = htmlrowtemplate;
                     htmlrow = htmlrow.Replace("[user_id]", dr["user_id"].ToString());
                     htmlrow = htmlrow.Replace("[created]", dr["created"].ToString());
                     htmlrow = htmlrow.Replace("[comment]", dr["comment"].ToString());
@@ -428,7 +428,7 @@ namespace bralenia.Controllers
             {
                 if (replytype == "0")
                 {
-                    htmlrow = htmlString1;
+                    htmlrow = htmlrowtemplate;
                     htmlrow = htmlrow.Replace("[user_id]", Session["UserID"].ToString());
                     htmlrow = htmlrow.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
                     htmlrow = htmlrow.Replace("[comment]", comment);
@@ -439,7 +439,7 @@ namespace bralenia.Controllers
                     {
                         if (dr["is_internalreply"].ToString() == "0")
                         {
-                            htmlrow = htmlString1;
+                            htmlrow = htmlrowtemplate;
                             htmlrow = htmlrow.Replace("[user_id]", dr["user_id"].ToString());
                             htmlrow = htmlrow.Replace("[created]", dr["created"].ToString());
                             htmlrow = htmlrow.Replace("[comment]", dr["comment"].ToString());
@@ -460,7 +460,7 @@ namespace bralenia.Controllers
                         htmlString_internal = htmlString_internal.Replace("[assignee_name]", x[0].assignee_name);
                     }
                 }
-                htmlrow = htmlString1;
+                htmlrow = htmlrowtemplate;
                 htmlrow = htmlrow.Replace("[user_id]", Session["UserID"].ToString());
                 htmlrow = htmlrow.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
                 htmlrow = htmlrow.Replace("[comment]", comment);
@@ -469,7 +469,7 @@ namespace bralenia.Controllers
 
                 foreach (DataRow dr in dtarrPrevcomments.Rows)
                 {
-                    htmlrow = htmlString1;
+                    htmlrow = htmlrowtemplate;
                     htmlrow = htmlrow.Replace("[user_id]", dr["user_id"].ToString());
                     htmlrow = htmlrow.Replace("[created]", dr["created"].ToString());
                     htmlrow = htmlrow.Replace("[comment]", dr["comment"].ToString());
@@ -510,7 +510,7 @@ namespace bralenia.Controllers
 
                 string mailtosend_normal = "";
                 string mailtosend_internal = "";
-                if (isVisible == true)
+                if (isinternal == true)
                 {
                     StringBuilder internals = new StringBuilder();
                     StringBuilder externals = new StringBuilder();
@@ -540,7 +540,7 @@ namespace bralenia.Controllers
                 {
                     clsHelper.fnSendMail_Success(tocommavalues, mailtosend_normal, htmlString, "Ticket Update : " + subject, attachments);
                 }
-                else if (replytype == "0" && isVisible == true)
+                else if (replytype == "0" && isinternal == true)
                 {
                     clsHelper.fnSendMail_Success(tocommavalues, mailtosend_normal, htmlString, "Ticket Update : " + subject, attachments);
                     if (mailtosend_internal != "")

@@ -377,18 +377,18 @@ namespace bralenia.Controllers
                 .MultipleResults(cmd)
                 .With<TicketUpdateData>()
                 .Execute();
-            bool isinternall = false;
+            bool isinternal = false;
             if (replytype == "1")
             {
-                isinternall = true;
+                isinternal = true;
             }
-            if (isinternall == false)
+            if (isinternal == false)
             {
                 foreach (DataRow row in prevcomments.Rows)
                 {
                     if (row["is_internalreply"].ToString() == "1")
                     {
-                        isinternall = true;
+                        isinternal = true;
                     }
 
                 }
@@ -413,7 +413,7 @@ namespace bralenia.Controllers
 
 
 
-            if (isinternall == false)
+            if (isinternal == false)
             {
 
                 dt = data;
@@ -523,39 +523,39 @@ namespace bralenia.Controllers
                 {
                     to = to = Session["UserID"].ToString() + "," + assignee;
                 }
-                StringBuilder sbuild = new StringBuilder();
-                StringBuilder sbuidtz = new StringBuilder();
+                StringBuilder staffccs = new StringBuilder();
+                StringBuilder otherccs = new StringBuilder();
                 var trimmed = ccs.Split(',').ToArray();
 
 
                 string @externalccs = "";
                 string @internalccs = "";
                
-                if (isinternall != false)
+                if (isinternal != false)
                 {
                   
                     foreach (var s in trimmed)
                     {
                         if (s.EndsWith("@staff-mail.example"))
                         {
-                            if (sbuild.ToString() != "")
+                            if (staffccs.ToString() != "")
                             {
-                                sbuild.Append(",");
+                                staffccs.Append(",");
                             }
-                            sbuild.Append(s);
+                            staffccs.Append(s);
                         }
                         else
                         {
-                            if (sbuidtz.ToString() != "")
+                            if (otherccs.ToString() != "")
                             {
-                                sbuidtz.Append(",");
+                                otherccs.Append(",");
                             }
-                            sbuidtz.Append(s);
+                            otherccs.Append(s);
                         }
                     }
 
-                    @externalccs = sbuild.ToString();
-                    @internalccs = sbuidtz.ToString();
+                    @externalccs = staffccs.ToString();
+                    @internalccs = otherccs.ToString();
 
                 }
                
@@ -565,7 +565,7 @@ namespace bralenia.Controllers
                     
                     clsHelper.fnSendMail_Success(to, @externalccs, Prevdata, "Ticket Update : " + subject, attachfiles);
                 }
-                else if(replytype=="0" && isinternall!=false)
+                else if(replytype=="0" && isinternal!=false)
                 {
 
                         clsHelper.fnSendMail_Success(to, @externalccs, Prevdata, "Ticket Update : " + subject, attachfiles);

@@ -40,14 +40,14 @@ namespace bralenia.Areas.Admin.Controllers
         {
             List<TreeViewNode> nodes = new List<TreeViewNode>();
 
-            admintreeview tskmodels = new admintreeview();
+            admintreeview tree = new admintreeview();
             using (DefaultContext dc = new DefaultContext())
             {
-                tskmodels.grouplist = dc.Database.SqlQuery<group_list>(" select g.group_id, g.group_name, count(mt.assigned_to) as [Count] from mst_group g left join mst_user u on g.group_id = u.group_id left join mst_ticket mt on mt.assigned_to = u.user_id and mt.last_status=1  where g.group_id not in (1) and g.status_flag = 1 group by g.group_id, g.group_name order by group_name asc", "").ToList();
-                tskmodels.userlist = dc.Database.SqlQuery<user_list_tree>("select u.row_id, u.user_name,u.group_id,u.user_id,count(mt.assigned_to) as [Count] from mst_user u left join mst_ticket mt on mt.assigned_to=u.user_id and mt.last_status=1 where  u.status_flag=1 and group_id not in(1) group by u.row_id, u.user_name, u.group_id, u.user_id order by u.user_name asc ", "").ToList();
+                tree.grouplist = dc.Database.SqlQuery<group_list>(" select g.group_id, g.group_name, count(mt.assigned_to) as [Count] from mst_group g left join mst_user u on g.group_id = u.group_id left join mst_ticket mt on mt.assigned_to = u.user_id and mt.last_status=1  where g.group_id not in (1) and g.status_flag = 1 group by g.group_id, g.group_name order by group_name asc", "").ToList();
+                tree.userlist = dc.Database.SqlQuery<user_list_tree>("select u.row_id, u.user_name,u.group_id,u.user_id,count(mt.assigned_to) as [Count] from mst_user u left join mst_ticket mt on mt.assigned_to=u.user_id and mt.last_status=1 where  u.status_flag=1 and group_id not in(1) group by u.row_id, u.user_name, u.group_id, u.user_id order by u.user_name asc ", "").ToList();
             }
 
-            foreach (var item in tskmodels.grouplist)
+            foreach (var item in tree.grouplist)
             {
                 nodes.Add(new TreeViewNode
                 {
@@ -61,7 +61,7 @@ namespace bralenia.Areas.Admin.Controllers
 
 
             }
-            foreach (var item in tskmodels.userlist)
+            foreach (var item in tree.userlist)
             {
                 nodes.Add(new TreeViewNode
                 {
@@ -306,12 +306,12 @@ namespace bralenia.Areas.Admin.Controllers
             TemplateContentRows = templateReaderrows.ReadToEnd();
             templateReaderrows.Close();
             StringBuilder s = new StringBuilder();
-            string TemplateContentRows2 = "";
-            TemplateContentRows2 = TemplateContentRows;
-            TemplateContentRows2 = TemplateContentRows2.Replace("[user_id]", System.Web.HttpContext.Current.Session["UserID"].ToString());
-            TemplateContentRows2 = TemplateContentRows2.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
-            TemplateContentRows2 = TemplateContentRows2.Replace("[comment]", comment);
-            s.Append(TemplateContentRows2);
+            string TemplateContentRow = "";
+            TemplateContentRow = TemplateContentRows;
+            TemplateContentRow = TemplateContentRow.Replace("[user_id]", System.Web.HttpContext.Current.Session["UserID"].ToString());
+            TemplateContentRow = TemplateContentRow.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
+            TemplateContentRow = TemplateContentRow.Replace("[comment]", comment);
+            s.Append(TemplateContentRow);
             string ticketnoreply = "";
             foreach (List<TicketUpdateData> obj in resultSets)
             {
@@ -388,19 +388,19 @@ namespace bralenia.Areas.Admin.Controllers
             TemplateContentRows = templateReaderrows.ReadToEnd();
             templateReaderrows.Close();
             StringBuilder s = new StringBuilder();
-            string TemplateContentRows2 = "";
-            TemplateContentRows2 = TemplateContentRows;
-            TemplateContentRows2 = TemplateContentRows2.Replace("[user_id]", System.Web.HttpContext.Current.Session["UserID"].ToString());
-            TemplateContentRows2 = TemplateContentRows2.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
-            TemplateContentRows2 = TemplateContentRows2.Replace("[comment]", comment);
-            s.Append(TemplateContentRows2);
+            string TemplateContentRow = "";
+            TemplateContentRow = TemplateContentRows;
+            TemplateContentRow = TemplateContentRow.Replace("[user_id]", System.Web.HttpContext.Current.Session["UserID"].ToString());
+            TemplateContentRow = TemplateContentRow.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
+            TemplateContentRow = TemplateContentRow.Replace("[comment]", comment);
+            s.Append(TemplateContentRow);
             foreach (DataRow row in dtcom.Rows) // Loop over the rows.
             {
-                TemplateContentRows2 = TemplateContentRows;
-                TemplateContentRows2 = TemplateContentRows2.Replace("[user_id]", row["user_id"].ToString());
-                TemplateContentRows2 = TemplateContentRows2.Replace("[created]", row["created"].ToString());
-                TemplateContentRows2 = TemplateContentRows2.Replace("[comment]", row["comment"].ToString());
-                s.Append(TemplateContentRows2);
+                TemplateContentRow = TemplateContentRows;
+                TemplateContentRow = TemplateContentRow.Replace("[user_id]", row["user_id"].ToString());
+                TemplateContentRow = TemplateContentRow.Replace("[created]", row["created"].ToString());
+                TemplateContentRow = TemplateContentRow.Replace("[comment]", row["comment"].ToString());
+                s.Append(TemplateContentRow);
             }
             foreach (List<TicketUpdateData> obj in resultSets)
             {
