@@ -245,8 +245,7 @@ namespace bralenia.Controllers
         [ValidateInput(false)]
         public JsonResult SaveTicket(string ticket_id, string assignee, string comment, string laststatus, string subject, string brand, string attached_files,string ccs, string priority)
         {
-            DataTable dtfilelist = new DataTable();
-            dtfilelist = JsonConvert.DeserializeObject<DataTable>(attached_files);
+            DataTable dtfilelist = JsonConvert.DeserializeObject<DataTable>(attached_files);
             if (dtfilelist.Rows[0][0].ToString() == "0")
             {
                 dtfilelist.Rows.RemoveAt(0);
@@ -282,8 +281,7 @@ namespace bralenia.Controllers
             }
 
             StringBuilder htmlstr = new StringBuilder();
-            string htmlrow = "";
-            htmlrow = htmlrowtemplate;
+            string htmlrow = htmlrowtemplate;
             htmlrow = htmlrow.Replace("[user_id]", Session["UserID"].ToString());
             htmlrow = htmlrow.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
             htmlrow = htmlrow.Replace("[comment]", comment);
@@ -329,15 +327,13 @@ namespace bralenia.Controllers
         [ValidateInput(false)]
         public JsonResult UpdateTicket(string ticket_id, string assignee, string comment, string laststatus, string subject, string attached_files,string arrPrevcomments, string ccs,string replytype,string priority)
         {
-            DataTable dtfilelist = new DataTable();
-            DataTable dtarrPrevcomments = new DataTable();
-            dtfilelist = JsonConvert.DeserializeObject<DataTable>(attached_files);
+            DataTable dtfilelist = JsonConvert.DeserializeObject<DataTable>(attached_files);
             if (dtfilelist.Rows[0][0].ToString() == "0")
             {
                 dtfilelist.Rows.RemoveAt(0);
             }
 
-            dtarrPrevcomments = JsonConvert.DeserializeObject<DataTable>(arrPrevcomments);
+            DataTable dtarrPrevcomments = JsonConvert.DeserializeObject<DataTable>(arrPrevcomments);
             if (dtarrPrevcomments.Rows[0][0].ToString() == "0")
             {
                 dtarrPrevcomments.Rows.RemoveAt(0);
@@ -597,7 +593,6 @@ namespace bralenia.Controllers
             {
                 try
                 {
-                    fs = new List<files>();
                     //  Get all files from Request object  
                     HttpFileCollectionBase files = Request.Files;
                     for (int i = 0; i < files.Count; i++)

@@ -267,8 +267,7 @@ namespace bralenia.Controllers
         [ValidateInput(false)]
         public JsonResult SaveTicket(string ticket_id, string assignee, string comment, string laststatus, string subject, string brand, string attached_files, string ccs, string priority)
         {
-            DataTable filelist = new DataTable();
-            filelist = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(attached_files);
+            DataTable filelist = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(attached_files);
             if (filelist.Rows[0][0].ToString() == "0")
             {
                 filelist.Rows.RemoveAt(0);
@@ -301,8 +300,7 @@ namespace bralenia.Controllers
             data = myFile.ReadToEnd();
             myFile.Close();
             StringBuilder bld = new StringBuilder();
-            string dt = "";
-            dt = data;
+            string dt = data;
             dt = dt.Replace("[user_id]", Session["UserID"].ToString());
             dt = dt.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
             dt = dt.Replace("[comment]", comment);
@@ -347,14 +345,12 @@ namespace bralenia.Controllers
         [ValidateInput(false)]
         public JsonResult UpdateTicket(string ticket_id, string assignee, string comment, string laststatus, string subject, string attached_files, string arrPrevcomments, string ccs, string replytype, string priority)
         {
-            DataTable filelist = new DataTable();
-            DataTable prevcomments = new DataTable();
-            filelist = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(attached_files);
+            DataTable filelist = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(attached_files);
             if (filelist.Rows[0][0].ToString() == "0")
             {
                 filelist.Rows.RemoveAt(0);
             }
-            prevcomments = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(arrPrevcomments);
+            DataTable prevcomments = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(arrPrevcomments);
             if (prevcomments.Rows[0][0].ToString() == "0")
             {
                 prevcomments.Rows.RemoveAt(0);
@@ -521,15 +517,15 @@ namespace bralenia.Controllers
                 string to = assignee;
                 if (Session["UserID"].ToString() != assignee)
                 {
-                    to = to = Session["UserID"].ToString() + "," + assignee;
+                    to = Session["UserID"].ToString() + "," + assignee;
                 }
                 StringBuilder staffccs = new StringBuilder();
                 StringBuilder otherccs = new StringBuilder();
                 var trimmed = ccs.Split(',').ToArray();
 
 
-                string @externalccs = "";
-                string @internalccs = "";
+                string externalccs = "";
+                string internalccs = "";
                
                 if (isinternal != false)
                 {
@@ -554,8 +550,8 @@ namespace bralenia.Controllers
                         }
                     }
 
-                    @externalccs = staffccs.ToString();
-                    @internalccs = otherccs.ToString();
+                    externalccs = staffccs.ToString();
+                    internalccs = otherccs.ToString();
 
                 }
                
@@ -563,15 +559,15 @@ namespace bralenia.Controllers
                 if (replytype == "1")
                 {
                     
-                    clsHelper.fnSendMail_Success(to, @externalccs, Prevdata, "Ticket Update : " + subject, attachfiles);
+                    clsHelper.fnSendMail_Success(to, externalccs, Prevdata, "Ticket Update : " + subject, attachfiles);
                 }
                 else if(replytype=="0" && isinternal!=false)
                 {
 
-                        clsHelper.fnSendMail_Success(to, @externalccs, Prevdata, "Ticket Update : " + subject, attachfiles);
-                        if (@internalccs != "")
+                        clsHelper.fnSendMail_Success(to, externalccs, Prevdata, "Ticket Update : " + subject, attachfiles);
+                        if (internalccs != "")
                         {
-                            clsHelper.fnSendMail_Success(@internalccs, "", Internaldata, "Ticket Update : " + subject, attachfiles);
+                            clsHelper.fnSendMail_Success(internalccs, "", Internaldata, "Ticket Update : " + subject, attachfiles);
                         }
                        
                    

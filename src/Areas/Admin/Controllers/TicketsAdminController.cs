@@ -271,8 +271,7 @@ namespace bralenia.Areas.Admin.Controllers
         [ValidateInput(false)]
         public JsonResult SaveTicket(string ticket_id, string assignee, string comment, string laststatus, string subject, string brand, string attached_files, string ccs,string priority)
         {
-            DataTable dt = new DataTable();
-            dt = JsonConvert.DeserializeObject<DataTable>(attached_files);
+            DataTable dt = JsonConvert.DeserializeObject<DataTable>(attached_files);
             if (dt.Rows[0][0].ToString() == "0")
             {
                 
@@ -306,8 +305,7 @@ namespace bralenia.Areas.Admin.Controllers
             TemplateContentRows = templateReaderrows.ReadToEnd();
             templateReaderrows.Close();
             StringBuilder s = new StringBuilder();
-            string TemplateContentRow = "";
-            TemplateContentRow = TemplateContentRows;
+            string TemplateContentRow = TemplateContentRows;
             TemplateContentRow = TemplateContentRow.Replace("[user_id]", System.Web.HttpContext.Current.Session["UserID"].ToString());
             TemplateContentRow = TemplateContentRow.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
             TemplateContentRow = TemplateContentRow.Replace("[comment]", comment);
@@ -324,8 +322,7 @@ namespace bralenia.Areas.Admin.Controllers
                 TemplateContent = TemplateContent.Replace("[Assignee]", obj[0].Assignee);
                 ticketnoreply = obj[0].ticket_id.ToString();
             }
-            List<string> filelist;
-            filelist = new List<string>();
+            List<string> filelist = new List<string>();
             string Fulllocation = Server.MapPath("~/Uploads/TicketFiles/");
             foreach (DataRow row in dt.Rows) // Loop over the rows.
             {
@@ -351,14 +348,12 @@ namespace bralenia.Areas.Admin.Controllers
         [ValidateInput(false)]
         public JsonResult UpdateTicket(string ticket_id, string assignee, string comment, string laststatus, string subject, string attached_files, string arrPrevcomments, string ccs)
         {
-            DataTable dt = new DataTable();
-            DataTable dtcom = new DataTable();
-            dt = JsonConvert.DeserializeObject<DataTable>(attached_files);
+            DataTable dt = JsonConvert.DeserializeObject<DataTable>(attached_files);
             if (dt.Rows[0][0].ToString() == "0")
             {
                 dt.Rows.RemoveAt(0);
             }
-            dtcom = JsonConvert.DeserializeObject<DataTable>(arrPrevcomments);
+            DataTable dtcom = JsonConvert.DeserializeObject<DataTable>(arrPrevcomments);
             if (dtcom.Rows[0][0].ToString() == "0")
             {
                 dtcom.Rows.RemoveAt(0);
@@ -388,8 +383,7 @@ namespace bralenia.Areas.Admin.Controllers
             TemplateContentRows = templateReaderrows.ReadToEnd();
             templateReaderrows.Close();
             StringBuilder s = new StringBuilder();
-            string TemplateContentRow = "";
-            TemplateContentRow = TemplateContentRows;
+            string TemplateContentRow = TemplateContentRows;
             TemplateContentRow = TemplateContentRow.Replace("[user_id]", System.Web.HttpContext.Current.Session["UserID"].ToString());
             TemplateContentRow = TemplateContentRow.Replace("[created]", DateTime.Now.ToString("MMM dd, yyyy"));
             TemplateContentRow = TemplateContentRow.Replace("[comment]", comment);
@@ -413,8 +407,7 @@ namespace bralenia.Areas.Admin.Controllers
                 TemplateContent = TemplateContent.Replace("[Assignee]", obj[0].Assignee);
             }
 
-            List<string> filelist;
-            filelist = new List<string>();
+            List<string> filelist = new List<string>();
             string Fulllocation = Server.MapPath("~/Uploads/TicketFiles/");
             foreach (DataRow row in dt.Rows) // Loop over the rows.
             {

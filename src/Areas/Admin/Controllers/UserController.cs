@@ -142,7 +142,7 @@ namespace bralenia.Areas.Admin.Controllers
                         new SqlParameter("@row_id", rowid)).FirstOrDefault();
                     if (_user != null)
                     {
-                        int a = _ctx.Database.ExecuteSqlCommand(" update mst_user set IsActive=1 where row_id=@row_id ",
+                        _ctx.Database.ExecuteSqlCommand(" update mst_user set IsActive=1 where row_id=@row_id ",
                             new SqlParameter("@row_id", rowid));
                         reason = "User Activated Successfully";
                     }
@@ -167,7 +167,7 @@ namespace bralenia.Areas.Admin.Controllers
                         new SqlParameter("@row_id", rowid)).FirstOrDefault();
                     if (_user != null)
                     {
-                        int a = _ctx.Database.ExecuteSqlCommand(" update mst_user set IsActive=0 where row_id=@row_id ",
+                        _ctx.Database.ExecuteSqlCommand(" update mst_user set IsActive=0 where row_id=@row_id ",
                             new SqlParameter("@row_id", rowid));
                         reason = "User De-Activated Successfully";
                     }
@@ -356,8 +356,7 @@ namespace bralenia.Areas.Admin.Controllers
         {
             try
             {
-                DataTable dt = new DataTable();
-                dt = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(access_to);
+                DataTable dt = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(access_to);
                 if (dt.Rows[0][0].ToString() == "0")
                 {
                     dt.Rows.RemoveAt(0);
@@ -370,7 +369,7 @@ namespace bralenia.Areas.Admin.Controllers
                 using (con)
                 {
                     con.Open();
-                    int i = cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                     con.Close();
                 }
             }
@@ -387,8 +386,7 @@ namespace bralenia.Areas.Admin.Controllers
         {
             try
             {
-                DataTable dt = new DataTable();
-                dt = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(access_to);
+                DataTable dt = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(access_to);
                 if (dt.Rows[0][0].ToString() == "0")
                 {
                     dt.Rows.RemoveAt(0);
@@ -401,7 +399,7 @@ namespace bralenia.Areas.Admin.Controllers
                 using (con)
                 {
                     con.Open();
-                    int i = cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                     con.Close();
                 }
             }
@@ -458,8 +456,7 @@ namespace bralenia.Areas.Admin.Controllers
         {
             try
             {
-                DataTable dt = new DataTable();
-                dt = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(access_to);
+                DataTable dt = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(access_to);
                 if (dt.Rows[0][0].ToString() == "0")
                 {
                     dt.Rows.RemoveAt(0);
@@ -472,7 +469,7 @@ namespace bralenia.Areas.Admin.Controllers
                 using (con)
                 {
                     con.Open();
-                    int i = cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                     con.Close();
                 }
             }
