@@ -81,9 +81,9 @@ namespace bralenia.Controllers
                     {
                         model.Add(new TreeViewNode
                         {
-                            id = Convert.ToString(user.user_id) + '|' + '$' + '|' + Convert.ToString(ts.status_id),
+                            id = user.user_id + "|$|" + ts.status_id,
                             status = Convert.ToString(ts.status_id),
-                            parent = user.user_id.ToString(),
+                            parent = user.user_id,
                             text = ts.type + " (" + ts.count.ToString() + ")",
                             leveltext = ts.type
                         });

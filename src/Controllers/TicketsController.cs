@@ -101,15 +101,15 @@ namespace bralenia.Controllers
                 });
                 using (DefaultContext dc = new DefaultContext())
                 {
-                    foreach (var tsl1 in dc.Database.SqlQuery<TicketSummaryAdmin>(@" select ms.status_id, ms.status_name as [type], count(mt.last_status) as [Count] FROM mst_status ms  left join mst_ticket mt on ms.status_id=mt.last_status and mt.assigned_to=@assigned_to GROUP BY ms.status_name, ms.status_id", new SqlParameter("@assigned_to", ul.user_id)).ToList())
+                    foreach (var ts in dc.Database.SqlQuery<TicketSummaryAdmin>(@" select ms.status_id, ms.status_name as [type], count(mt.last_status) as [Count] FROM mst_status ms  left join mst_ticket mt on ms.status_id=mt.last_status and mt.assigned_to=@assigned_to GROUP BY ms.status_name, ms.status_id", new SqlParameter("@assigned_to", ul.user_id)).ToList())
                     {
                         bindtree.Add(new TreeViewMyView()
                         {
-                            id = Convert.ToString(ul.user_id) + "|$|" + Convert.ToString(tsl1.status_id) + "|^|a1",
-                            status = Convert.ToString(tsl1.status_id),
+                            id = ul.user_id + "|$|" + ts.status_id + "|^|a1",
+                            status = Convert.ToString(ts.status_id),
                             parent = ul.user_id + "|^|a1",
-                            text = tsl1.type + " (" + tsl1.count + ")",
-                            leveltext = tsl1.type
+                            text = ts.type + " (" + ts.count + ")",
+                            leveltext = ts.type
                         });
                     }
                 }
@@ -126,15 +126,15 @@ namespace bralenia.Controllers
                 });
                 using (DefaultContext dc = new DefaultContext())
                 {
-                    foreach (var tsl1 in dc.Database.SqlQuery<TicketSummaryAdmin>(@" select ms.status_id, ms.status_name as [type], count(mt.last_status) as [Count] FROM mst_status ms  left join mst_ticket mt on ms.status_id=mt.last_status and mt.generated_by=@generated_by GROUP BY ms.status_name, ms.status_id", new SqlParameter("@generated_by", ul.user_id)).ToList())
+                    foreach (var ts in dc.Database.SqlQuery<TicketSummaryAdmin>(@" select ms.status_id, ms.status_name as [type], count(mt.last_status) as [Count] FROM mst_status ms  left join mst_ticket mt on ms.status_id=mt.last_status and mt.generated_by=@generated_by GROUP BY ms.status_name, ms.status_id", new SqlParameter("@generated_by", ul.user_id)).ToList())
                     {
                         bindtree.Add(new TreeViewMyView()
                         {
-                            id = Convert.ToString(ul.user_id) + "|$|" + Convert.ToString(tsl1.status_id) + "|^|c1",
-                            status = Convert.ToString(tsl1.status_id),
+                            id = ul.user_id + "|$|" + ts.status_id + "|^|c1",
+                            status = Convert.ToString(ts.status_id),
                             parent = ul.user_id + "|^|c1",
-                            text = tsl1.type + " (" + tsl1.count + ")",
-                            leveltext = tsl1.type
+                            text = ts.type + " (" + ts.count + ")",
+                            leveltext = ts.type
                         });
                     }
                 }

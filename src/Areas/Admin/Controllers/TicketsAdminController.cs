@@ -81,9 +81,9 @@ namespace bralenia.Areas.Admin.Controllers
                     {
                         nodes.Add(new TreeViewNode
                         {
-                            id = Convert.ToString(item.user_id) + "|$|" + Convert.ToString(sitem.status_id),
+                            id = item.user_id + "|$|" + sitem.status_id,
                             status = Convert.ToString(sitem.status_id),
-                            parent = item.user_id.ToString(),
+                            parent = item.user_id,
                             text = sitem.type + " (" + sitem.count.ToString() + ")",
                             leveltext = sitem.type
 
