@@ -38,7 +38,6 @@ namespace bralenia.Models
 
     public class UserSettingsModel
     {
-        public string user_id { get; set; }
         public string pagination { get; set; }
         public string sorting { get; set; }
     }
